@@ -312,7 +312,7 @@ namespace prireLio
                         p.StartInfo.UseShellExecute = false;
                         p.StartInfo.FileName = strFuleName;
                         p.StartInfo.CreateNoWindow = true;
-                        p.StartInfo.Arguments = "\"" + strPath;                        
+                        p.StartInfo.Arguments = "\"" + strPath + "\"";                        
                         p.Start();
                         break;
                     case "setproBtnExist":
@@ -427,11 +427,11 @@ namespace prireLio
                 }
                 strSQL = "update TbProduct set proIsDown = true where proID = '" + SqlText(strID) + "'";
                 iResult = cdb.ExecuteNonQuery(strSQL);
+                this.cdhPro = null;
                 if (strRes != "" && strPath != "")
                 {
                     this.GetProOpenState("resource://" + strID, strID, strPath);
                 }
-                this.cdhPro = null;
                 this.SelToDownloadPro();
             }
             catch(Exception ex)
@@ -700,7 +700,7 @@ namespace prireLio
 
             if (strGxStr != "")
             {
-                strGxStr = strGxStr.Substring(strGxStr.IndexOf(@"<xml>"), strGxStr.IndexOf(@"</xml>") - strGxStr.IndexOf(@"<xml>") + 13);
+                strGxStr = strGxStr.Substring(strGxStr.IndexOf(@"<xml>"), strGxStr.IndexOf(@"</xml>") - strGxStr.IndexOf(@"<xml>") + 6);
                 cdt = pubfunc.getDtFromXMLString(strGxStr);
                 if (cdt != null && cdt.Rows.Count== 1)
                 {
@@ -939,7 +939,7 @@ namespace prireLio
             string strResult = pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("6;" + strID));
             if (strResult != "")
             {
-                strResult = strResult.Substring(strResult.IndexOf(@"<xml>"), strResult.IndexOf(@"</xml>") - strResult.IndexOf(@"<xml>") + 13);
+                strResult = strResult.Substring(strResult.IndexOf(@"<xml>"), strResult.IndexOf(@"</xml>") - strResult.IndexOf(@"<xml>") + 6);
                 cdt = pubfunc.getDtFromXMLString(strResult);
             }
             return cdt;
