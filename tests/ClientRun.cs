@@ -110,9 +110,10 @@ namespace prireLio.Tests
         // Answers the message box with this title by its default button (Return), once it shows.
         public void AnswerDialog(string strTitle)
         {
-            Until(() => Shell("for w in $(xdotool search --onlyvisible --name .); do xdotool getwindowname $w; done").Contains(strTitle), "dialog shown");
+            Func<bool> shown = () => Shell("for w in $(xdotool search --onlyvisible --name .); do xdotool getwindowname $w; done").Contains(strTitle);
+            Until(shown, "dialog shown");
             Run("xdotool", "key", "Return");
-            Until(() => Shell("for w in $(xdotool search --onlyvisible --name .); do xdotool getwindowname $w; done").Contains(strTitle) == false, "dialog closed");
+            Until(() => shown() == false, "dialog closed");
         }
 
         public static void Until(Func<bool> done, string strWhat)
