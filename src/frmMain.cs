@@ -26,6 +26,7 @@ namespace prireLio
         private int iInputCur;
         private bool cblCancel;
         private bool cblDownStart;
+        private string cstrGxMD5;
         private System.Threading.Thread ct = null;
 
         private string cstrNSName;
@@ -235,7 +236,7 @@ namespace prireLio
                         MessageBox.Show(args[0], "提示信息", MessageBoxButtons.OK); 
                         break;
                     case "setValueSet":
-                        strSQL = "update tbProSet set proSetSort = '" + SqlText(args[0]) + "'";
+                        strSQL = "update tbProSet set proSetSort = '" + SqlText(args[0]) + "' where proSetName = '" + SqlText(pubfunc.Encrypt(args[1])) + "'";
                         iResult = cdb.ExecuteNonQuery(strSQL);
                         if (args[3] == "1")
                         {
@@ -408,16 +409,16 @@ namespace prireLio
                 }
                 else
                 {
-                    strSQL = "select * from TbProduct where resState = 'exist' and proID = '" + SqlText(strID) + "'";
+                    strSQL = "select * from TbProduct where proID = '" + SqlText(strID) + "'";
                     cdt = cdb.SelDt(strSQL);
                     if (cdt != null && cdt.Rows.Count > 0)
                     {
-                        strSQL = "update TbProduct set resState = '" + SqlText(strPath) + "' where proID = '" + SqlText(strID) + "'";
+                        strSQL = "update TbProduct set resState = 'exist' where proID = '" + SqlText(strID) + "'";
                         iResult = cdb.ExecuteNonQuery(strSQL);
                     }
                     else
                     {
-                        strSQL = "insert into TbProduct(proID,resState) values('" + SqlText(strID) + "','" + SqlText(strPath) + "')";
+                        strSQL = "insert into TbProduct(proID,resState) values('" + SqlText(strID) + "','exist')";
                         iResult = cdb.ExecuteNonQuery(strSQL);
                     }
 
@@ -592,8 +593,9 @@ namespace prireLio
                     }
                 }
             }
-            catch
+            catch(Exception ex)
             {
+                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";SelProLinkError:;" + ex.Message));
             }
         }
 
@@ -705,6 +707,7 @@ namespace prireLio
                 if (cdt != null && cdt.Rows.Count== 1)
                 {
                     strFilePath = Application.StartupPath + cdt.Rows[0]["upPath"].ToString() + @"\" + cdt.Rows[0]["proFile"].ToString();
+                    cstrGxMD5 = cdt.Rows[0]["upMD5"].ToString();
                     if (File.Exists(strFilePath))
                     {
                         fi = new FileInfo(strFilePath);
@@ -747,7 +750,7 @@ namespace prireLio
                 {
                     Directory.CreateDirectory(strPath);
                 }
-                dh.DownloadFile(strURL, strFileName);
+                dh.DownloadFile(strURL, strFileName, strFileName);
             }
             catch (Exception ex)
             {
@@ -758,6 +761,11 @@ namespace prireLio
 
         private void dh_DownloadFileCompleted(object sender, DownloadCompletedEventArgs e)
         {
+            if (File.Exists(e.strID) && pubfunc.getMD5HashFromFile(e.strID) != cstrGxMD5)
+            {
+                File.Delete(e.strID);
+                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";UpdateSysError:" + e.strID + ";"));
+            }
             cblDownStart = false;
         }
 

@@ -32,7 +32,7 @@ namespace prireLio.Tests
             Run("cp", "-a", cstrBin, AppDir);
         }
 
-        public void Start(bool blPortalUp = true)
+        public void Start(bool blPortalUp = true, Action afterPortal = null)
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -42,6 +42,10 @@ namespace prireLio.Tests
             {
                 cpPortal = Launch("\"" + Path.Combine(cstrBin, "Portal.exe") + "\" " + iPort + " \"" + PortalDir + "\"", PortalLines, iPort);
                 WaitLine(PortalLines, "listening");
+            }
+            if (afterPortal != null)
+            {
+                afterPortal();
             }
             cpClient = Launch("prireLio.exe", ClientLines, iPort);
         }

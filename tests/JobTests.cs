@@ -35,6 +35,14 @@ namespace prireLio.Tests
                 run.Start();
                 ClientRun.Until(() => File.Exists(Path.Combine(run.AppDir, "gxStart.exe")) && File.ReadAllText(Path.Combine(run.AppDir, "gxStart.exe")) == "launcher 2", "launcher replaced");
             }
+            using (ClientRun run = new ClientRun())
+            {
+                Directory.CreateDirectory(Path.Combine(run.PortalDir, "update"));
+                File.WriteAllText(Path.Combine(run.PortalDir, "update", "gxStart.exe"), "launcher 2");
+                run.Start(true, () => File.WriteAllText(Path.Combine(run.PortalDir, "update", "gxStart.exe"), "launcher 2, cut"));
+                Assert.Contains(";UpdateSysError:", ClientRun.WaitLine(run.PortalLines, "NSName:"));
+                Assert.False(File.Exists(Path.Combine(run.AppDir, "gxStart.exe")));
+            }
         }
 
         [Fact]
@@ -126,6 +134,9 @@ namespace prireLio.Tests
                 ClientRun.WaitLine(run.ClientLines, "CnsleBtnDownLoadingHandler('7',");
                 Assert.Equal("ProBtnChangeHandler('resource://7','usible')", ClientRun.WaitLine(run.ClientLines, "ProBtnChangeHandler"));
                 Assert.True(File.Exists(Path.Combine(run.AppDir, "files", "7", "note.txt")));
+                DataTable dt = Db(run).SelDt("select resState from TbProduct where proID = '7'");
+                Assert.Equal(1, dt.Rows.Count);
+                Assert.Equal("exist", dt.Rows[0][0]);
             }
         }
 
@@ -164,11 +175,9 @@ namespace prireLio.Tests
             {
                 Db(run).ExecuteNonQuery("insert into tbProSet(proSetName,proDownMode,proSetSort) values('" + pubfunc.Encrypt("白天") + "',0,1),('" + pubfunc.Encrypt("夜间") + "',1,2)");
                 run.Start();
-                run.Send("setValueSet", "1", "白天", "0", "1");
+                run.Send("setValueSet", "3", "白天", "0", "1");
                 run.Send("getValueSetName");
-                string strJson = ClientRun.Next(run.ClientLines);
-                Assert.Contains("<Table><proSetName>白天</proSetName><proDownMode>1</proDownMode></Table>", strJson);
-                Assert.Contains("<Table><proSetName>夜间</proSetName><proDownMode>0</proDownMode></Table>", strJson);
+                Assert.Contains("<NewDataSet><Table><proSetName>夜间</proSetName><proDownMode>0</proDownMode></Table><Table><proSetName>白天</proSetName><proDownMode>1</proDownMode></Table></NewDataSet>", ClientRun.Next(run.ClientLines));
             }
         }
 

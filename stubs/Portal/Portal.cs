@@ -1,8 +1,9 @@
 // Stand-in for the client's web portal (cstrSite), a small working replacement: an HTTP server on 127.0.0.1
 // that the client reaches through http_proxy. Usage: Portal.exe <port> <folder>. Every answer comes from the folder:
 // the site itself answers 200; YWPT/savelog.asp?logData= is decoded: "7" gives the launcher update (the one file
-// in update/), "6;<id>" the resource package res/<id>/<name>/file.zip, anything else is a log line printed here;
-// any other path under the site serves that file of the folder, 404 when absent.
+// in update/, its size and MD5 published when the portal starts), "6;<id>" the resource package
+// res/<id>/<name>/file.zip, anything else is a log line printed here; any other path under the site serves that
+// file of the folder, 404 when absent.
 using System;
 using System.IO;
 using System.Net;
@@ -14,10 +15,20 @@ using System.Threading;
 static class Portal
 {
     static string cstrFolder;
+    static string cstrUpdateName;
+    static string cstrUpdateRecord;
 
     static void Main(string[] args)
     {
         cstrFolder = Path.GetFullPath(args[1]);
+        string strUpdate = Path.Combine(cstrFolder, "update");
+        string[] files = Directory.Exists(strUpdate) ? Directory.GetFiles(strUpdate) : new string[0];
+        if (files.Length > 0)
+        {
+            cstrUpdateName = Path.GetFileName(files[0]);
+            cstrUpdateRecord = "<upPath></upPath><proFile>" + cstrUpdateName + "</proFile><upFileSize>" + new FileInfo(files[0]).Length
+                + "</upFileSize><upMD5>" + MD5Hex(files[0]) + "</upMD5>";
+        }
         TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
         listener.Start();
         Console.WriteLine("listening");
@@ -77,15 +88,11 @@ static class Portal
         strLog = Encoding.UTF8.GetString(Convert.FromBase64String(strLog));
         if (strLog == "7")
         {
-            string strUpdate = Path.Combine(cstrFolder, "update");
-            string[] files = Directory.Exists(strUpdate) ? Directory.GetFiles(strUpdate) : new string[0];
-            if (files.Length == 0)
+            if (cstrUpdateRecord == null)
             {
                 return "";
             }
-            string strName = Path.GetFileName(files[0]);
-            return "<xml><Table><upPath></upPath><proFile>" + strName + "</proFile><upFileSize>" + new FileInfo(files[0]).Length
-                + "</upFileSize><upMD5>" + MD5Hex(files[0]) + "</upMD5><proURL>" + strSite + "update/" + Uri.EscapeDataString(strName) + "</proURL></Table></xml>";
+            return "<xml><Table>" + cstrUpdateRecord + "<proURL>" + strSite + "update/" + Uri.EscapeDataString(cstrUpdateName) + "</proURL></Table></xml>";
         }
         if (strLog.StartsWith("6;"))
         {
