@@ -27,7 +27,7 @@ namespace prireLio
         private bool cblCancel;
         private bool cblDownStart;
         private string cstrGxMD5;
-        private System.Threading.Thread ct = null;
+        private System.Threading.Thread ctUpdateGx = null;
 
         private string cstrNSName;
         private string cstrSessionID;
@@ -93,9 +93,9 @@ namespace prireLio
 
                 if (cblTest == false)
                 {
-                    ct = new Thread(new ThreadStart(UpdateGxThread));
-                    ct.IsBackground = true;
-                    ct.Start();                                       
+                    ctUpdateGx = new Thread(new ThreadStart(UpdateGxThread));
+                    ctUpdateGx.IsBackground = true;
+                    ctUpdateGx.Start();                                       
                 }
             }
             catch(Exception ex) 
@@ -307,11 +307,11 @@ namespace prireLio
                         string strPath = Application.StartupPath + "\\deleteOne.bat " + QuoteArg(args[0] + "/file.zip");
                         strPath = "start /b " + strPath.Replace("\\", "/");
                         strPath = Uri.EscapeUriString(strPath);                        
-                        string strFuleName = Application.StartupPath + @"\handleFile.exe";
+                        string strFileName = Application.StartupPath + @"\handleFile.exe";
 
                         System.Diagnostics.Process p = new System.Diagnostics.Process();
                         p.StartInfo.UseShellExecute = false;
-                        p.StartInfo.FileName = strFuleName;
+                        p.StartInfo.FileName = strFileName;
                         p.StartInfo.CreateNoWindow = true;
                         p.StartInfo.Arguments = "\"" + strPath + "\"";                        
                         p.Start();
