@@ -132,7 +132,6 @@ namespace prireLio
             string strResult = "";
             string cJson = "";
             DataTable cdt = null;
-            int iResult = 0;
             try
             {
                 string methodName = pubfunc.getFuncName(e.request);
@@ -217,7 +216,6 @@ namespace prireLio
                         cdt = null;
                         break;
                     case "getValueSetName":
-                        cdt = null;
                         strSQL = "select proSetName,proDownMode from tbProSet order by proSetSort";
                         cdt = cdb.SelDt(strSQL);
                         foreach (DataRow dr in cdt.Rows)
@@ -237,13 +235,13 @@ namespace prireLio
                         break;
                     case "setValueSet":
                         strSQL = "update tbProSet set proSetSort = '" + SqlText(args[0]) + "' where proSetName = '" + SqlText(pubfunc.Encrypt(args[1])) + "'";
-                        iResult = cdb.ExecuteNonQuery(strSQL);
+                        cdb.ExecuteNonQuery(strSQL);
                         if (args[3] == "1")
                         {
                             strSQL = "update TbProSet set proDownMode = 0";
-                            iResult = cdb.ExecuteNonQuery(strSQL);
+                            cdb.ExecuteNonQuery(strSQL);
                             strSQL = "update tbProSet set proDownMode = 1 where proSetSort = '" + SqlText(args[0]) + "' and proSetName = '" + SqlText(pubfunc.Encrypt(args[1])) + "'";
-                            iResult = cdb.ExecuteNonQuery(strSQL);
+                            cdb.ExecuteNonQuery(strSQL);
                         }
                         else
                         {
@@ -255,7 +253,7 @@ namespace prireLio
                             {
                                 strSQL = "update tbProSet set proDownMode = 0 where proSetSort = '" + SqlText(args[0]) + "'";
                             }
-                            iResult = cdb.ExecuteNonQuery(strSQL);
+                            cdb.ExecuteNonQuery(strSQL);
                         }
                         break;
                     case "msgConfirm":
@@ -267,7 +265,7 @@ namespace prireLio
                     case "ProCloseConfirm":
                         if (MessageBox.Show(args[1], "提示信息", MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.Yes)
                         {
-                            string strCmd = "tipsBetaWindow" + "('" + args[0] + "')";
+                            string strCmd = "tipsBetaWindow('" + args[0] + "')";
                             this.flashMain.CallFunction(strCmd);
                         }
                         break;
@@ -284,13 +282,13 @@ namespace prireLio
                             if(cdt == null || cdt.Rows.Count == 0 || cdt.Rows[0][0] is DBNull)
                             {
                                 strSQL = "insert into tbOrder(proOrderNo,proIDNo,proName,proLastOpenDate,proLastOpenTime) values(1,'" + SqlText(args[0]) + "','" + SqlText(args[1]) + "','" + SqlText(args[2]) + "','" + SqlText(args[3]) + "')";
-                                iResult = cdb.ExecuteNonQuery(strSQL);
+                                cdb.ExecuteNonQuery(strSQL);
                             }
                             else
                             {
                                 int iOrder = Convert.ToInt32(cdt.Rows[0][0]) + 1;
                                 strSQL = "insert into tbOrder(proOrderNo,proIDNo,proName,proLastOpenDate,proLastOpenTime) values(" + iOrder.ToString() +  ",'" + SqlText(args[0]) + "','" + SqlText(args[1]) + "','" + SqlText(args[2]) + "','" + SqlText(args[3]) + "')";
-                                iResult = cdb.ExecuteNonQuery(strSQL);
+                                cdb.ExecuteNonQuery(strSQL);
                             }
                         }
                         cdt = null;
@@ -323,7 +321,7 @@ namespace prireLio
                             strProPath = strProPath.Replace(@"\file.zip", "");
                             if (Directory.Exists(strProPath))
                             {
-                                cJson = "setBtnState" + "('exist')";
+                                cJson = "setBtnState('exist')";
                                 this.flashMain.CallFunction(cJson);
                             }
                             else
@@ -335,7 +333,7 @@ namespace prireLio
                         {
                             if (File.Exists(strProPath))
                             {
-                                cJson = "setBtnState" + "('exist')";
+                                cJson = "setBtnState('exist')";
                                 this.flashMain.CallFunction(cJson);
                             }
                             else
@@ -382,14 +380,8 @@ namespace prireLio
             string strRes = "";
             string strPath = "";
             DataTable cdt = null;
-            int iResult = 0;
             try
             {
-                strSQL = "";
-                strRes = "";
-                strPath = "";
-                cdt = null;
-                iResult = 0;
                 string strID = e.strID;
                 strSQL = "select proFolder,proFile from TbProduct where proID = '" + SqlText(strID) + "'";
                 cdt = cdb.SelDt(strSQL);
@@ -414,12 +406,12 @@ namespace prireLio
                     if (cdt != null && cdt.Rows.Count > 0)
                     {
                         strSQL = "update TbProduct set resState = 'exist' where proID = '" + SqlText(strID) + "'";
-                        iResult = cdb.ExecuteNonQuery(strSQL);
+                        cdb.ExecuteNonQuery(strSQL);
                     }
                     else
                     {
                         strSQL = "insert into TbProduct(proID,resState) values('" + SqlText(strID) + "','exist')";
-                        iResult = cdb.ExecuteNonQuery(strSQL);
+                        cdb.ExecuteNonQuery(strSQL);
                     }
 
                     this.DelProOldFiles(Application.StartupPath + @"\files\" + strID);
@@ -427,7 +419,7 @@ namespace prireLio
                     pubfunc.getFileUnzip(Application.StartupPath + @"\files\" + strID + @"\file.zip", Application.StartupPath + @"\files\" + strID);
                 }
                 strSQL = "update TbProduct set proIsDown = true where proID = '" + SqlText(strID) + "'";
-                iResult = cdb.ExecuteNonQuery(strSQL);
+                cdb.ExecuteNonQuery(strSQL);
                 this.cdhPro = null;
                 if (strRes != "" && strPath != "")
                 {
@@ -437,8 +429,7 @@ namespace prireLio
             }
             catch(Exception ex)
             {
-                string strErr = e.strID;
-                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";DownloadDBError:" + strErr +  ";" + ex.Message));
+                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";DownloadDBError:" + e.strID + ";" + ex.Message));
             }
         }
 
@@ -448,9 +439,7 @@ namespace prireLio
             {
                 if (cblDownInfoPro == true && cblCancel == false)
                 {
-                    string strLinkID = e.strID;
-                    string strPercent = e.strPercent;
-                    string strCmd = "CnsleBtnDownLoadingHandler('" + strLinkID + "','" + strPercent + "')";
+                    string strCmd = "CnsleBtnDownLoadingHandler('" + e.strID + "','" + e.strPercent + "')";
                     this.flashMain.CallFunction(strCmd);
                 }
             }
@@ -465,9 +454,7 @@ namespace prireLio
             {
                 if (cblDownInfoRes == true && cblCancel == false)
                 {
-                    string strLinkID = e.strID;
-                    string strPercent = e.strPercent;
-                    string strCmd = "Res_BtnDownLoadingHandler('" + strLinkID + "','" + strPercent + "')";
+                    string strCmd = "Res_BtnDownLoadingHandler('" + e.strID + "','" + e.strPercent + "')";
                     this.flashMain.CallFunction(strCmd);
                 }
             }
@@ -484,7 +471,6 @@ namespace prireLio
             string strPath = "";
             string strPathZip = "";
             string strReplace = "";
-            int iResult = 0;
             try
             {  
                 string strID = e.strID;
@@ -509,7 +495,7 @@ namespace prireLio
                     }
                 }
                 strSQL = "update tbResource set resState = '" + SqlText(strResult) + "' where resID = '" + SqlText(strID) + "'";
-                iResult = cdb.ExecuteNonQuery(strSQL);
+                cdb.ExecuteNonQuery(strSQL);
                 if (cblDownInfoRes == true)
                 {
                     string strCmd = "Res_BtnDownLoadedHandler('" + strID + "','" + strResult + "')";
@@ -520,8 +506,7 @@ namespace prireLio
             }
             catch(Exception ex)
             {
-                string strErr = e.strID;
-                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";DownloadResourceError:" + strErr + ";" + ex.Message));
+                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";DownloadResourceError:" + e.strID + ";" + ex.Message));
             }
         }
         private void SelToDownloadRes()
@@ -532,7 +517,6 @@ namespace prireLio
             string strPath = "";
             string strPathZip = "";
             string strURL = "";
-            int iResult = 0;
             try
             {
                 if (cdhRes == null)
@@ -561,7 +545,7 @@ namespace prireLio
                             cdhRes.DownloadFile(strURL, strPathZip, strResID);
                         }
                         strSQL = "update tbResource set resState = 'loading' where resID = '" + SqlText(strResID) + "'";
-                        iResult = cdb.ExecuteNonQuery(strSQL);
+                        cdb.ExecuteNonQuery(strSQL);
                         if (cblDownInfoRes == true)
                         {
                             string strCmd = "Res_BtnDownLoadedHandler('" + strResID + "','usible')";
@@ -572,8 +556,7 @@ namespace prireLio
             }
             catch(Exception ex)
             {
-                string strErr = "";
-                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";SelResourceLinkError:" + strErr + ";" + ex.Message));
+                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";SelResourceLinkError:;" + ex.Message));
             }
         }
 
@@ -698,7 +681,6 @@ namespace prireLio
             FileInfo fi;
             string strMD5;
             string strSize;
-            string strErr = "";
 
             if (strGxStr != "")
             {
@@ -728,14 +710,12 @@ namespace prireLio
                 }
                 else
                 {
-                    strErr = "";
-                    pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";UpdateSysError:" + strErr + ";"));
+                    pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";UpdateSysError:;"));
                 }
             }
             else
             {
-                strErr = "";
-                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";UpdateSysError:" + strErr + ";"));
+                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";UpdateSysError:;"));
             }
         }
 
@@ -812,8 +792,7 @@ namespace prireLio
                         {
                             sb.Append(cstrInputs[i]);
                         }
-                        string popno = sb.ToString();
-                        cJson = "setPOPInputNo('" + popno + "')";
+                        cJson = "setPOPInputNo('" + sb.ToString() + "')";
                         flashMain.CallFunction(cJson);
                         iInputCur = -1;
                     }
@@ -864,8 +843,7 @@ namespace prireLio
                         {
                             sb.Append(cstrInputs[i]);
                         }
-                        string popno = sb.ToString();
-                        cJson = "setPOPInputNo('" + popno + "')";
+                        cJson = "setPOPInputNo('" + sb.ToString() + "')";
                         flashMain.CallFunction(cJson);
                         iInputCur = -1;
                     }
@@ -912,8 +890,7 @@ namespace prireLio
                         {
                             sb.Append(cstrInputs[i]);
                         }
-                        string popno = sb.ToString();
-                        cJson = "setPOPInputNo('" + popno + "')";
+                        cJson = "setPOPInputNo('" + sb.ToString() + "')";
                         flashMain.CallFunction(cJson);
                         iInputCur = -1;
                     }
@@ -936,8 +913,7 @@ namespace prireLio
             }
             catch(Exception ex)
             {
-                string strErr = "";
-                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";DBEditError:" + strErr + ";" + ex.Message));
+                pubfunc.getWebHtml(cstrSite + "YWPT/savelog.asp?logData=" + pubfunc.stringEncrypt("NSName:" + cstrNSName + ";DBEditError:;" + ex.Message));
             }
         }
 
@@ -958,18 +934,17 @@ namespace prireLio
             string strSQL = "";
             string cJson = "";
             DataTable cdt = null;
-            int iResult = 0;
             strSQL = "select resID from tbResource where resID = '" + SqlText(strID) + "'";
             cdt = cdb.SelDt(strSQL);
             if ( cdt == null || cdt.Rows.Count == 0)
             {
                 strSQL = "insert into tbResource(resID,resState) values('" + SqlText(strID) + "','waiting')";
-                iResult = cdb.ExecuteNonQuery(strSQL);
+                cdb.ExecuteNonQuery(strSQL);
             }
             else
             {
                 strSQL = "update tbResource set resState = 'waiting' where resID = '" + SqlText(strID) + "'";
-                iResult = cdb.ExecuteNonQuery(strSQL);
+                cdb.ExecuteNonQuery(strSQL);
             }
             cdt = null;
             cJson = "Res_BtnDownLoadedHandler('" + strID + "','waiting')";
