@@ -771,7 +771,7 @@ namespace prireLio
                     {
                         if (iInputCur < cstrInputs.Length)
                         {
-                            cstrInputs[iInputCur] = (e.KeyValue - 48).ToString();
+                            cstrInputs[iInputCur] = (e.KeyValue - (int)Keys.D0).ToString();
                         }
                         else
                         {
@@ -822,7 +822,7 @@ namespace prireLio
                     {
                         if (iInputCur < cstrInputs.Length)
                         {
-                            cstrInputs[iInputCur] = (e.KeyValue - 48).ToString();
+                            cstrInputs[iInputCur] = (e.KeyValue - (int)Keys.D0).ToString();
                         }
                         else
                         {
@@ -873,7 +873,7 @@ namespace prireLio
                     {
                         if (iInputCur < cstrInputs.Length)
                         {
-                            cstrInputs[iInputCur] = (e.KeyValue - 48).ToString();
+                            cstrInputs[iInputCur] = (e.KeyValue - (int)Keys.D0).ToString();
                         }
                         else
                         {
