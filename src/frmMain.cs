@@ -401,8 +401,6 @@ namespace prireLio
                 }
                 else
                 {
-                    strSQL = "select * from TbProduct where proID = '" + SqlText(strID) + "'";
-                    cdt = cdb.SelDt(strSQL);
                     if (cdt != null && cdt.Rows.Count > 0)
                     {
                         strSQL = "update TbProduct set resState = 'exist' where proID = '" + SqlText(strID) + "'";
